@@ -18,9 +18,8 @@ public partial class App : Application
         };
         AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
         {
-            // A non-Exception object becomes null and only the prefix is logged; the process still
-            // ends.
-            Log("UnhandledException: " + (ex.ExceptionObject as Exception));
+            // The thrown object is logged whatever its type; the process still ends.
+            Log("UnhandledException: " + ex.ExceptionObject);
         };
         TaskScheduler.UnobservedTaskException += (_, ex) =>
         {

@@ -56,9 +56,13 @@ namespace FastShellNative.Services
         /// Builds a list of candidate UDP broadcast addresses to query.
         /// Always includes 255.255.255.255 (limited broadcast) as a safe fallback,
         /// plus per-interface directed subnet broadcasts.
+        /// When FASTSHELL_DISCOVERY_ADDRESS holds an address, the query goes to that address alone.
         /// </summary>
         private static List<string> BroadcastAddresses()
         {
+            var configured = Environment.GetEnvironmentVariable("FASTSHELL_DISCOVERY_ADDRESS");
+            if (!string.IsNullOrWhiteSpace(configured))
+                return new List<string> { configured.Trim() };
             var addrs = new List<string> { "255.255.255.255" };
             try
             {
@@ -103,6 +107,7 @@ namespace FastShellNative.Services
             var payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { t = "fastshell-discover", v = 1 }));
             var deadline = DateTime.UtcNow.AddMilliseconds(overallMs);
             var lastSend = DateTime.MinValue;
+            Task<UdpReceiveResult>? receiveTask = null;
 
             while (DateTime.UtcNow < deadline && !ct.IsCancellationRequested)
             {
@@ -123,7 +128,8 @@ namespace FastShellNative.Services
                 var waitMs = (int)Math.Min(remaining.TotalMilliseconds, intervalMs);
                 if (waitMs <= 0) continue;
 
-                var receiveTask = sock.ReceiveAsync();
+                // One receive stays pending across turns; a new one starts only once it has completed
+                receiveTask ??= sock.ReceiveAsync();
                 var delayTask = Task.Delay(waitMs, ct);
                 var completed = await Task.WhenAny(receiveTask, delayTask).ConfigureAwait(false);
                 if (completed != receiveTask) continue;
@@ -143,6 +149,7 @@ namespace FastShellNative.Services
                     }
                 }
                 catch { /* malformed response – keep listening */ }
+                finally { receiveTask = null; }
             }
             return null; // timeout, no server found
         }

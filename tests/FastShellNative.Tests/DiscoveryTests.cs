@@ -45,31 +45,19 @@ namespace FastShellNative.Tests
             Assert.Equal("{\"t\":\"fastshell-discover\",\"v\":1}", await answered);
         }
 
-        [Fact]
-        public async Task DiscoverServerAsync_ReplyWithoutPort_GivesDefaultHttpPort()
+        [Theory]
+        // A reply without "port" names the default HTTP port.
+        [InlineData(0, "http://127.0.0.1:47600", "{\"t\":\"fastshell-server\"}")]
+        // A reply that is not JSON and one with another "t" are passed over.
+        [InlineData(0, "http://127.0.0.1:5", "not json", "{\"t\":\"other\",\"port\":1}", "{\"t\":\"fastshell-server\",\"port\":5}")]
+        // A server that answers only after the first burst is still found.
+        [InlineData(1, "http://127.0.0.1:47600", "{\"t\":\"fastshell-server\",\"port\":47600}")]
+        public async Task DiscoverServerAsync_TakesTheFirstGoodReply(int silentQueries, string expected, params string[] replies)
         {
             using var server = BindServer();
-            _ = AnswerAsync(server, 0, "{\"t\":\"fastshell-server\"}");
+            _ = AnswerAsync(server, silentQueries, replies);
 
-            Assert.Equal("http://127.0.0.1:47600", await DiscoveryService.DiscoverServerAsync(overallMs: 2000, intervalMs: 200));
-        }
-
-        [Fact]
-        public async Task DiscoverServerAsync_PassesOverForeignReplies_AndTakesTheNextGoodOne()
-        {
-            using var server = BindServer();
-            _ = AnswerAsync(server, 0, "not json", "{\"t\":\"other\",\"port\":1}", "{\"t\":\"fastshell-server\",\"port\":5}");
-
-            Assert.Equal("http://127.0.0.1:5", await DiscoveryService.DiscoverServerAsync(overallMs: 2000, intervalMs: 200));
-        }
-
-        [Fact]
-        public async Task DiscoverServerAsync_FindsAServerThatAnswersOnlyAfterTheFirstBurst()
-        {
-            using var server = BindServer();
-            _ = AnswerAsync(server, 1, "{\"t\":\"fastshell-server\",\"port\":47600}");
-
-            Assert.Equal("http://127.0.0.1:47600", await DiscoveryService.DiscoverServerAsync(overallMs: 2000, intervalMs: 200));
+            Assert.Equal(expected, await DiscoveryService.DiscoverServerAsync(overallMs: 2000, intervalMs: 200));
         }
 
         [Fact]
